@@ -28,7 +28,7 @@ namespace PullRecord
             try
             {
 
-                string sql = string.Format(" select {1} from {0} where rownum <1", tableName, Columns);
+                string sql = string.Format(" select {1} from {0} where 1 = 0", tableName, Columns);
 
                 Conns.Open();
                 using (SqlCommand oraSelect = new SqlCommand(sql, Conns))
