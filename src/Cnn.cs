@@ -91,7 +91,7 @@ namespace PullRecord
 
 
                 string sql = @"INSERT INTO dbo.Tb_HR_ZKTecoAttendanceLog
-	                    (IID,AddTime,InterfaceUrl,Request,response,Message)
+	                    (ID,AddTime,InterfaceUrl,Request,response,Message)
 	                    VALUES
 	                    (NEWID(),GETDATE(),@url,@request,@response,'')";
                 Cnn_Data cd = new Cnn_Data(Cnn.MySQLContionString);
