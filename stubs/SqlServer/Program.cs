@@ -77,7 +77,7 @@ namespace SqlServerStandIn
                     else if (type == 0x10)
                         Login(BitConverter.ToInt32(msg, 8));
                     else if (type == 0x06)
-                        Done(0x20, 0, 0, 0xFD);
+                        Done(0x20, 0, 0, 0xFD); // SqlBulkCopy 出错后发 attention，须回以 DONE_ATTN
                     else
                         Request(type, r);
                     Send();
