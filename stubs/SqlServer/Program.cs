@@ -229,19 +229,30 @@ namespace SqlServerStandIn
             Exec("INSERT INTO " + bulkTable + " (" + string.Join(", ", cols.Select(c => "`" + c.name + "`")) + ") VALUES " + string.Join(", ", rows), ps, false);
         }
 
+        /// <summary>
+        /// 事务管理请求：5 开始、7 提交、8 回滚；回以 ENVCHANGE 8、9、10，带 8 字节的事务描述符
+        /// </summary>
         private void Transaction(ushort request)
         {
-            var none = new byte[0];
-            var id = BitConverter.GetBytes(request == 5 ? ++tranId : tranId);
-            new MySqlCommand(request == 5 ? "START TRANSACTION" : request == 7 ? "COMMIT" : "ROLLBACK", db).ExecuteNonQuery();
-            byte change = (byte)(request == 5 ? 8 : request == 7 ? 9 : 10);
+            if (request == 5) tranId++;
+            using (var cmd = new MySqlCommand(request == 5 ? "START TRANSACTION" : request == 7 ? "COMMIT" : "ROLLBACK", db))
+                cmd.ExecuteNonQuery();
+            byte[] id = BitConverter.GetBytes(tranId);
             Token(0xE3, b =>
             {
-                b.Write(change);
-                b.Write((byte)(request == 5 ? 8 : 0));
-                b.Write(request == 5 ? id : none);
-                b.Write((byte)(request == 5 ? 0 : 8));
-                b.Write(request == 5 ? none : id);
+                b.Write((byte)(request == 5 ? 8 : request == 7 ? 9 : 10));
+                if (request == 5)
+                {
+                    b.Write((byte)8);
+                    b.Write(id);
+                    b.Write((byte)0);
+                }
+                else
+                {
+                    b.Write((byte)0);
+                    b.Write((byte)8);
+                    b.Write(id);
+                }
             });
             Done(0, 0, 0, 0xFD);
         }
