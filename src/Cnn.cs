@@ -97,9 +97,9 @@ namespace PullRecord
                 Cnn_Data cd = new Cnn_Data(Cnn.MySQLContionString);
                 cd.Execute(sql, new SqlParameter[]
                 {
-                    new SqlParameter("@url", (object)url ?? string.Empty),
-                    new SqlParameter("@request", (object)request ?? string.Empty),
-                    new SqlParameter("@response", (object)response ?? string.Empty)
+                    new SqlParameter("@url", url ?? string.Empty),
+                    new SqlParameter("@request", request ?? string.Empty),
+                    new SqlParameter("@response", response ?? string.Empty)
                 });
             }
             catch (Exception e)
@@ -144,10 +144,10 @@ namespace PullRecord
                 Cnn_Data cd = new Cnn_Data(Cnn.MySQLContionString);
                 cd.Execute(sql, new SqlParameter[]
                 {
-                    new SqlParameter("@url", (object)url ?? string.Empty),
-                    new SqlParameter("@request", (object)request ?? string.Empty),
-                    new SqlParameter("@response", (object)response ?? string.Empty),
-                    new SqlParameter("@message", (object)Message ?? string.Empty)
+                    new SqlParameter("@url", url ?? string.Empty),
+                    new SqlParameter("@request", request ?? string.Empty),
+                    new SqlParameter("@response", response ?? string.Empty),
+                    new SqlParameter("@message", Message ?? string.Empty)
                 });
             }
             catch (Exception e)
@@ -192,10 +192,10 @@ namespace PullRecord
                 Cnn_Data cd = new Cnn_Data(Cnn.MySQLContionString);
                 cd.Execute(sql, new SqlParameter[]
                 {
-                    new SqlParameter("@url", (object)url ?? string.Empty),
-                    new SqlParameter("@request", (object)request ?? string.Empty),
-                    new SqlParameter("@response", (object)response ?? string.Empty),
-                    new SqlParameter("@message", (object)Message ?? string.Empty)
+                    new SqlParameter("@url", url ?? string.Empty),
+                    new SqlParameter("@request", request ?? string.Empty),
+                    new SqlParameter("@response", response ?? string.Empty),
+                    new SqlParameter("@message", Message ?? string.Empty)
                 });
             }
             catch (Exception e)
